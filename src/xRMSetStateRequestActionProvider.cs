@@ -1,10 +1,10 @@
 using System;
 using System.Web.UI.WebControls;
-using Cybevex.Action;
-using Cybevex.Controller;
-using Cybevex.Model;
-using Cybevex.QAWizard;
-using Cybevex.QAWizard.Design;
+using Intelledox.Action;
+using Intelledox.Controller;
+using Intelledox.Model;
+using Intelledox.QAWizard;
+using Intelledox.QAWizard.Design;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Crm.Sdk.Messages;
 
@@ -93,7 +93,7 @@ namespace MicrosoftDynamicsConnector
         public override ActionResult Run(ActionProperties properties)
         {
             ActionResult result = new ActionResult();
-            result.Result = ActionResultType.Failure;
+            result.Result = ActionResultType.Failed;
             try
             {
                 //Need to get connectionString from properties
@@ -182,14 +182,14 @@ namespace MicrosoftDynamicsConnector
                 }
                 else
                 {
-                    result.Result = ActionResultType.Failure;
+                    result.Result = ActionResultType.Failed;
                 }
             }
             catch (Exception ex)
             {
                 // Only the exception message is kept, without the stack trace.
                 properties.AddMessage(ex.Message);
-                result.Result = ActionResultType.Failure;
+                result.Result = ActionResultType.Failed;
             }
             return result;
         }

@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Web.UI.WebControls;
-using Cybevex.Action;
-using Cybevex.Controller;
-using Cybevex.Model;
-using Cybevex.QAWizard;
-using Cybevex.QAWizard.Design;
+using Intelledox.Action;
+using Intelledox.Controller;
+using Intelledox.Model;
+using Intelledox.QAWizard;
+using Intelledox.QAWizard.Design;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Client.Services;
 using Microsoft.Xrm.Sdk;
@@ -111,7 +111,7 @@ namespace MicrosoftDynamicsConnector
         /// </summary>
         public override ActionResult Run(ActionProperties properties)
         {
-            var result = new ActionResult { Result = ActionResultType.Failure };
+            var result = new ActionResult { Result = ActionResultType.Failed };
             try
             {
                 // Need to get connectionString from properties
@@ -218,13 +218,13 @@ namespace MicrosoftDynamicsConnector
                 }
                 else
                 {
-                    result.Result = ActionResultType.Failure;
+                    result.Result = ActionResultType.Failed;
                 }
             }
             catch (Exception ex)
             {
                 properties.AddMessage(ex.Message);
-                result.Result = ActionResultType.Failure;
+                result.Result = ActionResultType.Failed;
             }
 
             return result;
@@ -286,7 +286,8 @@ namespace MicrosoftDynamicsConnector
                 if (attachDocs)
                 {
                     EntityReferenceCollection Entities = new EntityReferenceCollection();
-                    // This collection is filled but not used below.
+                    // A named relationship (docRef) links each note to the record through this
+                    // collection.
                     Entities.Add(new EntityReference(entityName.ToLower(), new Guid(entityId)));
 
                     // Every generated document gets the first value (index 0) of each
@@ -304,9 +305,13 @@ namespace MicrosoftDynamicsConnector
                             // The document stream is copied into memory because the attachment
                             // body is sent as a base64 string of the whole file.
                             docStream.CopyTo(tempStream);
-                            xRMCreateEntityActionProvider.AttachDocument(doc.DisplayName, 
-                                doc.DisplayName + doc.Extension, singleDocAnnotation, Convert.ToBase64String(tempStream.ToArray()),
-                                entityName, new Guid(entityId), serviceProxy, properties, debugMode);
+                            if (string.IsNullOrEmpty(docRef))
+                                xRMCreateEntityActionProvider.AttachDocument(doc.DisplayName, 
+                                    doc.DisplayName + doc.Extension, singleDocAnnotation, Convert.ToBase64String(tempStream.ToArray()),
+                                    entityName, new Guid(entityId), serviceProxy, properties, debugMode);
+                            else
+                                xRMCreateEntityActionProvider.AttachDocument(doc.DisplayName, doc.DisplayName + doc.Extension, singleDocAnnotation,
+                                    Convert.ToBase64String(tempStream.ToArray()), docRef, ref Entities, serviceProxy, properties, debugMode);
                         }
                     }
                     // Uploaded files are ordered by the position of their upload question in the
@@ -326,11 +331,16 @@ namespace MicrosoftDynamicsConnector
                         using (MemoryStream tempStream = new MemoryStream())
                         {
                             docStream.CopyTo(tempStream);
-                            xRMCreateEntityActionProvider.AttachDocument(doc.DisplayName, 
-                                doc.DisplayName + doc.Extension, 
-                                GetAttachmentAttributes(annotationAttributes, docIndex),
-                                Convert.ToBase64String(tempStream.ToArray()),
-                                entityName, new Guid(entityId), serviceProxy, properties, debugMode);
+                            if (string.IsNullOrEmpty(docRef))
+                                xRMCreateEntityActionProvider.AttachDocument(doc.DisplayName, 
+                                    doc.DisplayName + doc.Extension, 
+                                    GetAttachmentAttributes(annotationAttributes, docIndex),
+                                    Convert.ToBase64String(tempStream.ToArray()),
+                                    entityName, new Guid(entityId), serviceProxy, properties, debugMode);
+                            else
+                                xRMCreateEntityActionProvider.AttachDocument(doc.DisplayName, doc.DisplayName + doc.Extension,
+                                    GetAttachmentAttributes(annotationAttributes, docIndex), Convert.ToBase64String(tempStream.ToArray()),
+                                    docRef, ref Entities, serviceProxy, properties, debugMode);
                         }
                         // The index counts uploads only, independently of the generated documents.
                         docIndex++;
