@@ -65,6 +65,7 @@ namespace MicrosoftDynamicsConnector
             RegisterActionAttribute(ActionTypeID(), m_ActionElementAnnotationProperties, "Attachment properties [1 per line]", 1, false);
             RegisterActionAttribute(ActionTypeID(), m_ActionElementCrmConnectionString, "CRM Connection String", 1, false);
             RegisterActionAttribute(ActionTypeID(), m_ActionElementImpersonateUsername, "Impersonate Username", 1, false);
+            RegisterActionAttribute(ActionTypeID(), m_ActionElementExecutionMode, "Execution Mode [Standard|Cached]", 1, false);
             RegisterActionOutput(ActionTypeID(), m_ActionOutputEntityId, RESPONSE_OUTPUT_ENTITY_ID);
             RegisterActionOutput(ActionTypeID(), m_ActionOutputIsDuplicate, RESPONSE_OUTPUT_IS_DUPLICATE);
         }
@@ -646,6 +647,8 @@ namespace MicrosoftDynamicsConnector
                 if (attachDocuments)
                 {
                     Dictionary<string, string> thisAttachmentAttributes = attachmentProperties;
+                    // A named relationship links each note to the new record through Associate.
+                    var relatedEntities = new EntityReferenceCollection { new EntityReference(entityName.ToLower(), newEntityGuid) };
                     // Find attached documents in the document set
                     IEnumerable<Document> attachedDocuments = properties.Documents.Where(x => properties.Wizard.Documents.FirstOrDefault(z => z.DocumentTemplateModel.DocumentGuid.Equals(x.ProjectDocumentGuid)) != null);
                     foreach (Document document in attachedDocuments)
@@ -661,7 +664,10 @@ namespace MicrosoftDynamicsConnector
                                 docStream.CopyTo(memoryStream);
                                 // The note body must be base64 text, so the whole stream is
                                 // buffered in memory first.
-                                AttachDocument(document.DisplayName, document.DisplayName + document.Extension, thisAttachmentAttributes, Convert.ToBase64String(memoryStream.ToArray()), entityName, newEntityGuid, serviceProxy, properties, debugMode);
+                                if (string.IsNullOrEmpty(attachmentRelationshipName))
+                                    AttachDocument(document.DisplayName, document.DisplayName + document.Extension, thisAttachmentAttributes, Convert.ToBase64String(memoryStream.ToArray()), entityName, newEntityGuid, serviceProxy, properties, debugMode);
+                                else
+                                    AttachDocument(document.DisplayName, document.DisplayName + document.Extension, thisAttachmentAttributes, Convert.ToBase64String(memoryStream.ToArray()), attachmentRelationshipName, ref relatedEntities, serviceProxy, properties, debugMode);
                             }
                         }
                     }
@@ -679,7 +685,10 @@ namespace MicrosoftDynamicsConnector
                             using (var memoryStream = new System.IO.MemoryStream())
                             {
                                 fileStream.CopyTo(memoryStream);
-                                AttachDocument(file.DisplayName, file.DisplayName + file.Extension, thisAttachmentAttributes, Convert.ToBase64String(memoryStream.ToArray()), entityName, newEntityGuid, serviceProxy, properties, debugMode);
+                                if (string.IsNullOrEmpty(attachmentRelationshipName))
+                                    AttachDocument(file.DisplayName, file.DisplayName + file.Extension, thisAttachmentAttributes, Convert.ToBase64String(memoryStream.ToArray()), entityName, newEntityGuid, serviceProxy, properties, debugMode);
+                                else
+                                    AttachDocument(file.DisplayName, file.DisplayName + file.Extension, thisAttachmentAttributes, Convert.ToBase64String(memoryStream.ToArray()), attachmentRelationshipName, ref relatedEntities, serviceProxy, properties, debugMode);
                             }
                         }
                     }
