@@ -6,7 +6,7 @@ namespace Intelledox.Model
 {
     public enum ClauseType { Field, AND, OR }
 
-    public enum ComparisonType { EqualTo, NotEqualTo, GreaterThan, GreaterThanOrEqualTo, LessThan, LessThanOrEqualTo, Contains, DoesNotContain, StartsWith, EndsWith }
+    public enum ComparisonType { Contains, DoesNotContain, EndsWith, EqualTo, GreaterThan, GreaterThanOrEqualTo, LessThan, LessThanOrEqualTo, NotEqualTo, StartsWith }
 
     public enum CredentialMethodType { Stored, WindowsHttp }
 
