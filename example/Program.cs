@@ -171,10 +171,17 @@ In values, \n stands for a new line.";
         DataTable table = args[1] == "GetSchema" ? provider.GetSchema(cs, args[2], type, criteria, user, password, false)
             : args[1] == "GetAvailableKeyFields" ? provider.GetAvailableKeyFields(cs, args[2], type, criteria, user, password, false)
             : provider.GetData(cs, args[2], type, criteria, user, password, false);
-        Console.WriteLine(string.Join("\t", table.Columns.Cast<DataColumn>().Select(c => c.ColumnName)));
+        if (table.Rows.Count == 0)
+        {
+            foreach (DataColumn c in table.Columns) Console.WriteLine(c.ColumnName + " (" + c.DataType.Name + ")");
+            return 0;
+        }
+        // Rows print the columns that hold a value in some row.
+        var columns = table.Columns.Cast<DataColumn>().Where(c => table.Rows.Cast<DataRow>().Any(r => !r.IsNull(c))).ToList();
+        Console.WriteLine(string.Join("\t", columns.Select(c => c.ColumnName)));
         foreach (DataRow row in table.Rows)
         {
-            Console.WriteLine(string.Join("\t", row.ItemArray.Select(v => Convert.ToString(v))));
+            Console.WriteLine(string.Join("\t", columns.Select(c => Convert.ToString(row[c]))));
         }
         return 0;
     }
