@@ -107,14 +107,6 @@ class Organization
                 d.Rows[id] = rec;
                 return new UpdateResponse();
             }
-            case "Delete":
-            {
-                var t = P<EntityReference>("Target");
-                var d = Def(t.LogicalName);
-                Row(d, t.Id);
-                d.Rows.Remove(t.Id);
-                return new DeleteResponse();
-            }
             case "RetrieveMultiple": return R(new RetrieveMultipleResponse(), "EntityCollection", Query(P<QueryBase>("Query")));
             case "Associate":
                 Associate(P<EntityReference>("Target"), P<Relationship>("Relationship"), P<EntityReferenceCollection>("RelatedEntities"));

@@ -9,14 +9,11 @@ namespace Intelledox.Datasource
 {
     public abstract class DatasourceProvider
     {
-        public string Name { get; private set; }
-
         public abstract bool CanInsert { get; }
         public abstract bool CanUpdate { get; }
 
         public virtual void Initialize(string name, NameValueCollection config)
         {
-            Name = name;
         }
 
         protected void RegisterConnectorSettingsType(Guid settingsType, string name)
