@@ -148,7 +148,8 @@ namespace MicrosoftDynamicsConnector
                     else if (op.ElementTypeId == m_ActionElementEmailDescription)
                         emailDescription = op.OutputValue;
                     else if (op.ElementTypeId == m_ActionElementEmailDirectionCode)
-                        Boolean.TryParse(op.OutputValue, out emailDirectionCode);
+                        // "outward" or "true" is outgoing; "inward", "false" or anything else is incoming.
+                        emailDirectionCode = String.Equals(op.OutputValue?.Trim(), "outward", StringComparison.OrdinalIgnoreCase) || (Boolean.TryParse(op.OutputValue, out bool outward) && outward);
                     else if (op.ElementTypeId == m_ActionElementEmailAttachments)
                         Boolean.TryParse(op.OutputValue, out emailIncludeAttachments);
                     else if (op.ElementTypeId == m_ActionElementEmailBCC)
@@ -162,6 +163,8 @@ namespace MicrosoftDynamicsConnector
                                 foreach (var part in lineParts)
                                     foreach (string t in part.Split(';'))
                                     {
+                                        if (String.IsNullOrWhiteSpace(t))
+                                            continue;
                                         Guid toId = Guid.Empty;
                                         Entity toParty = new Entity("activityparty");
                                         // A token that parses as a Guid becomes a contact
@@ -191,6 +194,8 @@ namespace MicrosoftDynamicsConnector
                                 foreach (var part in lineParts)
                                     foreach (string t in part.Split(';'))
                                     {
+                                        if (String.IsNullOrWhiteSpace(t))
+                                            continue;
                                         Guid toId = Guid.Empty;
                                         Entity toParty = new Entity("activityparty");
                                         if (Guid.TryParse(t.Trim(), out toId))
@@ -215,6 +220,8 @@ namespace MicrosoftDynamicsConnector
                                 foreach (var part in lineParts)
                                     foreach (string t in part.Split(';'))
                                     {
+                                        if (String.IsNullOrWhiteSpace(t))
+                                            continue;
                                         Guid toId = Guid.Empty;
                                         Entity toParty = new Entity("activityparty");
                                         if (Guid.TryParse(t.Trim(), out toId))
@@ -242,6 +249,8 @@ namespace MicrosoftDynamicsConnector
                                 // lists are.
                                 foreach (string f in line.Split(';'))
                                 {
+                                    if (String.IsNullOrWhiteSpace(f))
+                                        continue;
                                     Guid fromId = Guid.Empty;
                                     Entity fromParty = new Entity("activityparty");
                                     if (Guid.TryParse(f.Trim(), out fromId))
@@ -285,8 +294,8 @@ namespace MicrosoftDynamicsConnector
                 }
                 if (String.IsNullOrEmpty(xRMEntityId))
                 {
-                    // Only emptiness is checked here. An id that is not a Guid is handled at the
-                    // TryParse inside the using block.
+                    // Only emptiness is checked here. An id that is not a Guid fails at the
+                    // Guid.Parse inside the using block.
                     throw new ApplicationException("No Dynamics CRM entity ID. Check action properties in Design.");
                 }
 
@@ -303,7 +312,7 @@ namespace MicrosoftDynamicsConnector
                 using (OrganizationService orgService = CrmConnectionHelper.GetOrgService(connectionString, properties.BusinessUnitGuid))
                 {
                     //Parse xRM EntityId to Guid
-                    Guid.TryParse(xRMEntityId, out entityBeingUpdatedId);
+                    entityBeingUpdatedId = Guid.Parse(xRMEntityId);
 
                     // The entity name is lower-cased because CRM logical names are lower case. For
                     // example, "Account" becomes "account".

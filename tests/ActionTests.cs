@@ -231,7 +231,7 @@ namespace MicrosoftDynamicsConnector.Tests
                 "From - one id or email address per line=" + Host.CrmAdmin + "\nsender@x.example",
                 "To - one id or email address per line=" + Host.Jane + "|to1@x.example;to2@x.example",
                 "CC - one id or email address per line=" + Host.Bob + "\ncc@x.example", "BCC - one id or email address per line=bcc@x.example",
-                "Subject=" + subject, "Body=Hello", "Direction of Email inward|outward=false", "Include Attachments? true|false=true",
+                "Subject=" + subject, "Body=Hello", "Direction of Email inward|outward=outward", "Include Attachments? true|false=true",
                 "Entity State Code [statecode property]=0", "Entity Status Code [statuscode property]=1");
             Host.AddDocument(p, "Quote.pdf", true, "pdf body");
             Host.AddDocument(p, "Data.xyz", false, "raw");
@@ -241,7 +241,7 @@ namespace MicrosoftDynamicsConnector.Tests
             var email = Assert.Single(host.Find("email", "subject", subject));
             Assert.Equal(email.Id.ToString(), Host.Output(result, "Entity Id"));
             Assert.Equal("Hello", email["description"]);
-            Assert.Equal(false, email["directioncode"]);
+            Assert.Equal(true, email["directioncode"]);
             Assert.Equal(new EntityReference("account", account), email.GetAttributeValue<EntityReference>("regardingobjectid"));
             Assert.Equal(0, email.GetAttributeValue<OptionSetValue>("statecode").Value);
             Assert.Equal(1, email.GetAttributeValue<OptionSetValue>("statuscode").Value);
