@@ -205,25 +205,25 @@ namespace MicrosoftDynamicsConnector
             {
                 // Get the instance of the related entity
                 EntityReferenceCollection relatedEntities = new EntityReferenceCollection();
-                // The parent type is lower-cased before use, while the child type is passed as
-                // entered; new Guid throws FormatException on an id that is not a valid GUID,
-                // which Run catches and reports as a message.
-                relatedEntities.Add(new EntityReference(parentEntityType.ToLower(), new Guid(parentEntityID)));
+                // Both types are lower-cased before use; new Guid throws FormatException on an id
+                // that is not a valid GUID, which Run catches and reports as a message.
+                relatedEntities.Add(new EntityReference(childEntityType.ToLower(), new Guid(childEntityID)));
 
                 // Create the names that will be used for the relationship
                 Relationship crmRelationship = new Relationship(relationshipType);
 
                 // Hacky way around an edge case where a self referencing relationship won't have the default roles.
-                if (parentEntityType == childEntityType)
+                if (string.Equals(parentEntityType, childEntityType, StringComparison.OrdinalIgnoreCase))
                 {
                     // When parent and child types match, the relationship is self-referencing and
-                    // has no default role, so the parent is marked as the referenced side; without
-                    // it the association cannot tell which end each record is on.
+                    // has no default role, so the parent, the primary record of the association
+                    // below, is marked as the referenced side; without it the association cannot
+                    // tell which end each record is on.
                     crmRelationship.PrimaryEntityRole = EntityRole.Referenced;
                 }
 
                 // Create a relationship between the entities.
-                orgService.Associate(childEntityType, new Guid(childEntityID), crmRelationship, relatedEntities);
+                orgService.Associate(parentEntityType.ToLower(), new Guid(parentEntityID), crmRelationship, relatedEntities);
             }
         }
     }

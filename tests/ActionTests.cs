@@ -209,17 +209,16 @@ namespace MicrosoftDynamicsConnector.Tests
             Assert.Equal(new EntityReference("account", account), host.Retrieve("contact", contact).GetAttributeValue<EntityReference>("parentcustomerid"));
         }
 
-        // Same-type relationships need a role; the direction it gives is left open here.
+        // Same-type relationships need a role: the parent stays the parent.
         [Fact]
         public void CreateRelationshipLinksSameTypeRecords()
         {
             Guid parent = NewAccount(Unique("P")), child = NewAccount(Unique("C"));
             var r = host.Run(host.NewBusinessUnit(), Relate, "Parent Entity Type=account", "Parent Entity Id=" + parent,
-                "Child Entity Type=account", "Child Entity Id=" + child, "Relationship Type Name=account_parent_account");
+                "Child Entity Type=Account", "Child Entity Id=" + child, "Relationship Type Name=account_parent_account");
             Assert.Equal(ActionResultType.Success, r.Result);
-            var up = host.Retrieve("account", child).GetAttributeValue<EntityReference>("parentaccountid");
-            var down = host.Retrieve("account", parent).GetAttributeValue<EntityReference>("parentaccountid");
-            Assert.True(up?.Id == parent || down?.Id == child);
+            Assert.Equal(new EntityReference("account", parent), host.Retrieve("account", child).GetAttributeValue<EntityReference>("parentaccountid"));
+            Assert.False(host.Retrieve("account", parent).Contains("parentaccountid"));
         }
 
         [Fact]
