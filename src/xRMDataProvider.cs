@@ -448,7 +448,8 @@ namespace MicrosoftDynamicsConnector
                 string cahceName = "crm-objectlist-" + connectionString;
                 if (_cache.Contains(cahceName))
                 {
-                    result = (List<string>)_cache[cahceName];
+                    // A copy, so that sorting it here leaves the shared cached list alone.
+                    result = new List<string>((List<string>)_cache[cahceName]);
                 }
                 else
                 {
@@ -475,7 +476,7 @@ namespace MicrosoftDynamicsConnector
 
                         var policy = new CacheItemPolicy();
                         policy.SlidingExpiration = TimeSpan.FromSeconds(30);
-                        _cache.Add(cahceName, result, policy);
+                        _cache.Add(cahceName, new List<string>(result), policy);
                     }
                 }
 
@@ -665,7 +666,7 @@ namespace MicrosoftDynamicsConnector
                 // picked up once it lapses even if the entry keeps being read. The key combines
                 // the entity name with the connection string, so two organisations never share a
                 // field list.
-                policy.AbsoluteExpiration = DateTimeOffset.UtcNow.AddSeconds(_schemaCacheMins);
+                policy.AbsoluteExpiration = DateTimeOffset.UtcNow.AddMinutes(_schemaCacheMins);
                 _cache.Set("CRM" + query + "_" + connectionString, fieldList, policy);
 
                 return fieldList;
@@ -714,14 +715,21 @@ namespace MicrosoftDynamicsConnector
                         }
                         else if (subFilter.FieldName.Equals(_impersonateUserField, StringComparison.InvariantCultureIgnoreCase) == false)
                         {
+                            // An empty EqualTo matches a field that is null or empty, so its two
+                            // conditions go into a group of their own joined by OR.
+                            FilterExpression conditions = retVal;
+                            if (String.IsNullOrEmpty(subFilter.FieldValue) && subFilter.CompareType == ComparisonType.EqualTo)
+                            {
+                                conditions = retVal.AddFilter(LogicalOperator.Or);
+                            }
                             //Handles the standard Dynamics function
-                            retVal.AddCondition(GetCriteriaCondition(subFilter, false));
+                            conditions.AddCondition(GetCriteriaCondition(subFilter, false));
                             if (String.IsNullOrEmpty(subFilter.FieldValue))
                             {
                                 //If the clause is Equal to or Not Equal to (to include those not set yet)
                                 if (subFilter.CompareType == ComparisonType.EqualTo || subFilter.CompareType == ComparisonType.NotEqualTo)
                                 {
-                                    retVal.AddCondition(GetCriteriaCondition(subFilter, true));
+                                    conditions.AddCondition(GetCriteriaCondition(subFilter, true));
                                 }
                             }
                         }
@@ -739,6 +747,11 @@ namespace MicrosoftDynamicsConnector
                             if (wfCriteria.CompareType == ComparisonType.EqualTo || wfCriteria.CompareType == ComparisonType.NotEqualTo)
                             {
                                 retVal.AddCondition(GetCriteriaCondition(wfCriteria, true));
+                            }
+                            // An empty EqualTo matches a field that is null or empty.
+                            if (wfCriteria.CompareType == ComparisonType.EqualTo)
+                            {
+                                retVal.FilterOperator = LogicalOperator.Or;
                             }
                         }
                     }

@@ -177,6 +177,9 @@ namespace MicrosoftDynamicsConnector.Tests
             Assert.Equal("Contoso Ltd", Names(F("name", ComparisonType.StartsWith, "Con")));
             Assert.Equal("Contoso Ltd", Names(F("numberofemployees", ComparisonType.GreaterThan, "100")));
             Assert.Equal("Adventure Works,Fabrikam Inc", Names(F("telephone1", ComparisonType.EqualTo, "")));
+            var unset = GetData("account [name]", Host.EntityType, F("telephone1", ComparisonType.EqualTo, "")).Rows.Cast<DataRow>().Select(r => (string)r["name"]).ToList();
+            Assert.Contains("Fabrikam Inc", unset);
+            Assert.DoesNotContain("Contoso Ltd", unset);
             Assert.Equal("Contoso Ltd", Names(F("telephone1", ComparisonType.NotEqualTo, "")));
             Assert.Equal("Adventure Works", Names(F("numberofemployees", ComparisonType.EqualTo, "{NULL}")));
             Assert.Equal("Contoso Ltd,Fabrikam Inc", Names(Group(ClauseType.OR, F("name", ComparisonType.StartsWith, "Fab"), F("numberofemployees", ComparisonType.GreaterThan, "100"))));

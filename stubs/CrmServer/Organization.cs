@@ -297,7 +297,8 @@ class Organization
         bool Like(string pattern) => v != null && x != null && Regex.IsMatch((string)v, "^" + Regex.Escape(pattern).Replace("%", ".*").Replace("_", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         switch (c.Operator)
         {
-            case ConditionOperator.Equal: return x == null ? v == null : v != null && Cmp() == 0;
+            // As in SQL, an empty value equals no record: a null attribute is not equal to "".
+            case ConditionOperator.Equal: return v != null && x != null && Cmp() == 0;
             case ConditionOperator.NotEqual: return x == null ? v != null : v != null && Cmp() != 0;
             case ConditionOperator.GreaterThan: return v != null && x != null && Cmp() > 0;
             case ConditionOperator.GreaterEqual: return v != null && x != null && Cmp() >= 0;
