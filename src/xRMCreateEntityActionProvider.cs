@@ -802,10 +802,11 @@ namespace MicrosoftDynamicsConnector
                                 entity[attributeName] = new Guid(attributeValue);
                                 break;
                             case AttributeTypeCode.Owner:
-                                // An unparsable id leaves tempGuid as Guid.Empty, so the reference
-                                // points at the empty id instead of failing.
+                                // The owner is a user. An unparsable id leaves tempGuid as
+                                // Guid.Empty, so the reference points at the empty id instead of
+                                // failing.
                                 Guid.TryParse(attributeValue, out tempGuid);
-                                entity[attributeName] = new EntityReference("owner", tempGuid);
+                                entity[attributeName] = new EntityReference("systemuser", tempGuid);
                                 break;
                             case AttributeTypeCode.Customer:
                                 // Customer values use the form "id" or "id:contact". Anything
@@ -828,9 +829,9 @@ namespace MicrosoftDynamicsConnector
                                 break;
                             case AttributeTypeCode.Lookup:
                                 Guid.TryParse(attributeValue, out tempGuid);
-                                // The reference uses this entity's own name as the target type,
-                                // not the lookup's target entity.
-                                entity[attributeName] = new EntityReference(entityName, tempGuid);
+                                // The reference targets the lookup's first target entity in the
+                                // metadata.
+                                entity[attributeName] = new EntityReference(((LookupAttributeMetadata)response.AttributeMetadata).Targets[0], tempGuid);
                                 break;
                             case AttributeTypeCode.Picklist:
                             case AttributeTypeCode.State:

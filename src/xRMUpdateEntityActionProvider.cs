@@ -369,11 +369,11 @@ namespace MicrosoftDynamicsConnector
         private Dictionary<string, string> GetAttachmentAttributes(Dictionary<string, string> attachmentAttributes, int index)
         {
             // A value containing '|' is split, and the index picks one part. A value without it
-            // applies to every document. An index past the last part throws
-            // ArgumentOutOfRangeException from ElementAt.
+            // applies to every document. An index past the last part gives no value, so that
+            // attribute is left unset.
             char delim = '|';
             return attachmentAttributes.ToDictionary(g => g.Key, g =>
-                         g.Value.Contains(delim) ? g.Value.Split(delim).ElementAt(index) : g.Value);
+                         g.Value.Contains(delim) ? g.Value.Split(delim).ElementAtOrDefault(index) : g.Value);
         }
 
         /// <summary>
@@ -387,8 +387,7 @@ namespace MicrosoftDynamicsConnector
         public static void AddAttributes(Dictionary<string, string> attributes, ActionProperties properties,
                                             bool debugMode, OrganizationService serviceProxy, Entity entity)
         {
-            // The attribute metadata lookup below uses this entity's logical name. Lookups also
-            // reuse it as the target entity type.
+            // The attribute metadata lookup below uses this entity's logical name.
             var entityName = entity.LogicalName;
             Guid guidValue = new Guid();
 
@@ -473,11 +472,12 @@ namespace MicrosoftDynamicsConnector
                             entity[attributeName] = new Guid(inputValue);
                             break;
                         case AttributeTypeCode.Owner:
-                            // An unparsable GUID becomes Guid.Empty, but only because guidValue
-                            // starts empty. After an earlier successful parse, a failed TryParse
-                            // still writes Guid.Empty, because the out parameter is reset.
+                            // The owner is a user. An unparsable GUID becomes Guid.Empty, but only
+                            // because guidValue starts empty. After an earlier successful parse, a
+                            // failed TryParse still writes Guid.Empty, because the out parameter
+                            // is reset.
                             Guid.TryParse(inputValue, out guidValue);
-                            entity[attributeName] = new EntityReference("owner", guidValue);
+                            entity[attributeName] = new EntityReference("systemuser", guidValue);
                             break;
                         case AttributeTypeCode.Customer:
                             // The Customer input is "guid" or "guid:contact". Any suffix other
@@ -500,9 +500,9 @@ namespace MicrosoftDynamicsConnector
                             break;
                         case AttributeTypeCode.Lookup:
                             Guid.TryParse(inputValue, out guidValue);
-                            // The reference uses the record's own entity name as the target type,
-                            // not the lookup's target from the metadata.
-                            entity[attributeName] = new EntityReference(entityName, guidValue);
+                            // The reference targets the lookup's first target entity from the
+                            // metadata.
+                            entity[attributeName] = new EntityReference(((LookupAttributeMetadata)attributeResponse.AttributeMetadata).Targets[0], guidValue);
                             break;
                         case AttributeTypeCode.Picklist:
                         case AttributeTypeCode.State:

@@ -50,7 +50,7 @@ namespace MicrosoftDynamicsConnector.Tests
             string name = Unique("Typed");
             var p = host.Properties(bu, Create, "xRM Entity=Account", Props + "name=" + name + "\ntelephone1={null}\ndescription=[IntelledoxAnswerFile]\n" +
                 "numberofemployees=42\nversionnumber=1234567890123\nexchangerate=1.5\naddress1_latitude=-33.5\ncreditonhold=true\nrevenue=150.25 usd\n" +
-                "accountcategorycode=2\nstatecode=1\nstatuscode=2\nparentaccountid=" + Host.Fabrikam + "\nownerid=" + Host.CrmJsmith + "\nstageid=" + stage);
+                "accountcategorycode=2\nstatecode=1\nstatuscode=2\nparentaccountid=" + Host.Fabrikam + "\nownerid=" + Host.CrmJsmith + "\nstageid=" + stage + "\nprimarycontactid=" + Host.Jane);
             var result = host.Run(p);
 
             Assert.Equal(ActionResultType.Success, result.Result);
@@ -73,6 +73,7 @@ namespace MicrosoftDynamicsConnector.Tests
             Assert.Equal(new EntityReference("account", Host.Fabrikam), a.GetAttributeValue<EntityReference>("parentaccountid"));
             Assert.Equal(new EntityReference("systemuser", Host.CrmJsmith), a.GetAttributeValue<EntityReference>("ownerid"));
             Assert.Equal(stage, a["stageid"]);
+            Assert.Equal(new EntityReference("contact", Host.Jane), a.GetAttributeValue<EntityReference>("primarycontactid"));
             Assert.Contains(p.Wizard.Messages, m => m.Text == "xRM Create Entity: Created Entity 'Account' with id '" + id + "'");
             Assert.All(p.Wizard.Messages, m => Assert.True(m.Level == MessageLevel.Info && m.Text.StartsWith("xRM Create Entity: ")));
             Assert.Empty(p.Messages);
@@ -154,11 +155,12 @@ namespace MicrosoftDynamicsConnector.Tests
         {
             var id = NewAccount(Unique("Upd"));
             var p = host.Properties(host.NewBusinessUnit(), Update, "Entity ID=" + id, "xRM Entity=Account",
-                Props + "telephone1=02 5555\nnumberofemployees=12\nrevenue=99.5 USD\ncreditonhold=true\naccountcategorycode=1",
+                Props + "telephone1=02 5555\nnumberofemployees=12\nrevenue=99.5 USD\ncreditonhold=true\naccountcategorycode=1\nprimarycontactid=" + Host.Bob + "\nownerid=" + Host.CrmAdmin,
                 "Impersonate Username=CONTOSO\\jsmith", Attach + "true", NoteProps + "notetext=First|Second");
             Host.AddDocument(p, "Quote.pdf", true, "quote");
             Host.AddDocument(p, "A.txt", false, "upload a");
             Host.AddDocument(p, "B.txt", false, "upload b");
+            Host.AddDocument(p, "D.txt", false, "upload d");
             Assert.Equal(ActionResultType.Success, host.Run(p).Result);
 
             var a = host.Retrieve("account", id);
@@ -168,11 +170,14 @@ namespace MicrosoftDynamicsConnector.Tests
             Assert.Equal(Usd, a.GetAttributeValue<EntityReference>("transactioncurrencyid").Id);
             Assert.Equal(true, a["creditonhold"]);
             Assert.Equal(1, a.GetAttributeValue<OptionSetValue>("accountcategorycode").Value);
+            Assert.Equal(new EntityReference("contact", Host.Bob), a.GetAttributeValue<EntityReference>("primarycontactid"));
+            Assert.Equal(new EntityReference("systemuser", Host.CrmAdmin), a.GetAttributeValue<EntityReference>("ownerid"));
             var notes = Notes(id);
-            Assert.Equal(3, notes.Count);
+            Assert.Equal(4, notes.Count);
             AssertNote(notes[0], id, "A.txt", "upload a", "First");
             AssertNote(notes[1], id, "B.txt", "upload b", "Second");
-            AssertNote(notes[2], id, "Quote.pdf", "quote", "First");
+            AssertNote(notes[2], id, "D.txt", "upload d", null);
+            AssertNote(notes[3], id, "Quote.pdf", "quote", "First");
             Assert.All(notes, n => Assert.Equal(Host.CrmJsmith, n.GetAttributeValue<EntityReference>("ownerid").Id));
 
             p = host.Properties(host.NewBusinessUnit(), Update, "Entity ID=" + id, "xRM Entity=account", Attach + "true", "Attachment Relationship Name=Account_Annotation");

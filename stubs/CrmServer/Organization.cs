@@ -202,7 +202,7 @@ class Organization
 
     EntityReference Ref(Attr a, string name, Guid id)
     {
-        if (name == null || name == "owner" && a.Type == T.Owner) name = a.Targets.FirstOrDefault(t => Def(t).Rows.ContainsKey(id)) ?? a.Targets[0];
+        if (name == null) name = a.Targets.FirstOrDefault(t => Def(t).Rows.ContainsKey(id)) ?? a.Targets[0];
         if (!a.Targets.Contains(name)) throw Err($"'{name}' is not a valid target of lookup attribute '{a.Name}' of {a.Entity} (targets: {string.Join(", ", a.Targets)}).");
         Row(Def(name), id);
         return new EntityReference(name, id);
