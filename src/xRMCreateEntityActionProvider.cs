@@ -101,7 +101,7 @@ namespace MicrosoftDynamicsConnector
                 parameters.BeginLoadData();
                 bool firstLoop = true;
                 // The first key processed creates the rows, and every later key fills the existing
-                // rows by index. The row count therefore comes from the first key's value list.
+                // rows by index, adding a row for each value past the last one.
                 foreach (var key in additionalAttributes.Keys)
                 {
                     int i = 0;
@@ -109,7 +109,7 @@ namespace MicrosoftDynamicsConnector
                     // This shifts the positions of later values relative to other keys.
                     foreach (var value in additionalAttributes[key].Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        if (firstLoop)
+                        if (firstLoop || i >= parameters.Rows.Count)
                         {
                             var row = parameters.NewRow();
                             row[key] = value.Trim();
@@ -151,7 +151,8 @@ namespace MicrosoftDynamicsConnector
 
                         // The same annotation entity is passed on each match, so attributes set
                         // for an earlier matching row stay on it unless a later row overwrites
-                        // them.
+                        // them. Its id is cleared, so each match creates a note of its own.
+                        newAnnotation.Id = Guid.Empty;
                         newAnnotation.Id = serviceProxy.Create(newAnnotation);
                     }
                 }
@@ -212,6 +213,7 @@ namespace MicrosoftDynamicsConnector
         public override ActionResult Run(ActionProperties properties)
         {
             var result = new ActionResult() { Result = ActionResultType.Failed };
+            bool isDuplicate = false;
 
             try
             {
@@ -342,7 +344,6 @@ namespace MicrosoftDynamicsConnector
                     Name = RESPONSE_OUTPUT_ENTITY_ID
                 };
 
-                bool isDuplicate = false;
                 Guid createdGuid = CreateCrmEntity(properties.BusinessUnitGuid, crmConnString, entityName, entityAttributes, attachDocuments, attachmentRelationshipName, properties, debugMode, impersonateUsername, attachmentAttributes, suppressDuplicateDetectionOverride, updateDuplicateOverride, out isDuplicate);
 
                 IdOutput.Value = createdGuid.ToString();
@@ -364,7 +365,7 @@ namespace MicrosoftDynamicsConnector
                     {
                         ID = m_ActionOutputIsDuplicate,
                         Name = RESPONSE_OUTPUT_IS_DUPLICATE,
-                        Value = "True"
+                        Value = isDuplicate.ToString()
                     }
                 };
                 properties.AddMessage(e.Message);
@@ -397,6 +398,7 @@ namespace MicrosoftDynamicsConnector
         public ActionResult RunCached(ActionProperties properties, RoutingOptionCollection actionInputs)
         {
             var result = new ActionResult() { Result = ActionResultType.Failed };
+            bool isDuplicate = false;
 
             try
             {
@@ -513,7 +515,6 @@ namespace MicrosoftDynamicsConnector
                     Name = RESPONSE_OUTPUT_ENTITY_ID
                 };
 
-                bool isDuplicate = false;
                 Guid createdGuid = CreateCrmEntity(properties.BusinessUnitGuid, crmConnString, entityName, entityAttributes, attachDocuments, attachmentRelationshipName, properties, debugMode, impersonateUsername, attachmentAttributes, suppressDuplicateDetectionOverride, updateDuplicateOverride, out isDuplicate);
 
                 IdOutput.Value = createdGuid.ToString();
@@ -536,7 +537,7 @@ namespace MicrosoftDynamicsConnector
                     {
                         ID = m_ActionOutputIsDuplicate,
                         Name = RESPONSE_OUTPUT_IS_DUPLICATE,
-                        Value = "True"
+                        Value = isDuplicate.ToString()
                     }
                 };
                 properties.AddMessage(e.Message);
@@ -560,6 +561,7 @@ namespace MicrosoftDynamicsConnector
         {
             isDuplicate = false;
             Guid newEntityGuid = Guid.Empty;
+            FaultException<OrganizationServiceFault> duplicateFault = null;
             // All creates, updates, lookups and note attachments in this call share one
             // connection. When a username is given, that connection runs as that user.
             using (var serviceProxy = CrmConnectionHelper.GetOrgService(crmConnString, businessUnit, impersonateUsername))
@@ -588,7 +590,7 @@ namespace MicrosoftDynamicsConnector
                     }
 
                     // Duplicates are recognised only by the fault text containing "duplicate". Any
-                    // other fault is swallowed here, and the method carries on with an empty id.
+                    // other fault is rethrown.
                     if (ex.Message.ToLower().Contains("duplicate"))
                     {
                         if (debugMode)
@@ -596,11 +598,16 @@ namespace MicrosoftDynamicsConnector
                             AddInfoMessage($"Failed to create because duplicate already exists: {ex.Message}", properties);
                         }
                         isDuplicate = true; // flag there was a duplicate detected
+                        duplicateFault = ex;
 
                         // if nothing is to be done with the duplicate (eg update) then rethrow the exception
                         if (!(updateDuplicate)) {
                             throw;
                         }
+                    }
+                    else
+                    {
+                        throw;
                     }
                 } 
 
@@ -628,6 +635,11 @@ namespace MicrosoftDynamicsConnector
                     if (debugMode)
                     {
                         AddInfoMessage($"There are {duplicateResponse.DuplicateCollection.Entities.Count} duplicates", properties);
+                    }
+                    // With no match there is nothing to update, and the duplicate fault stands.
+                    if (duplicateResponse.DuplicateCollection.Entities.Count == 0)
+                    {
+                        throw duplicateFault;
                     }
                     // Only the first match on the first page of 50 is updated. Any further
                     // duplicates are left untouched.

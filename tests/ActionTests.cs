@@ -107,6 +107,13 @@ namespace MicrosoftDynamicsConnector.Tests
             Assert.Equal(id, Host.Output(updated, "Entity Id"));
             Assert.Equal("True", Host.Output(updated, "Is Duplicate"));
             Assert.Equal("222", Assert.Single(host.Find("account", "name", name))["telephone1"]);
+
+            // Any other fault of the create fails the action and is no duplicate.
+            p = host.Properties(host.NewBusinessUnit(), Create, "xRM Entity=account", Props + "name=" + Unique("Fault") + "\nparentaccountid=" + Guid.NewGuid());
+            var failed = host.Run(p);
+            Assert.Equal(ActionResultType.Failed, failed.Result);
+            Assert.Equal("False", Host.Output(failed, "Is Duplicate"));
+            Assert.DoesNotContain("duplicate", Assert.Single(p.Messages));
         }
 
         [Fact]
