@@ -57,7 +57,6 @@ namespace MicrosoftDynamicsConnector
             SqlConnection conn = new SqlConnection(ConnectionString);
             SqlCommand cmd = null;
             SqlParameter param = null;
-            conn.Open();
             cmd = new SqlCommand(Procedure, conn);
             cmd.CommandType = CommandType.StoredProcedure;
             if (ParameterValues != null)
@@ -68,7 +67,18 @@ namespace MicrosoftDynamicsConnector
                     cmd.Parameters.Add(param);
                 }
             }
-            return cmd.ExecuteReader(CommandBehavior.CloseConnection);
+            // The connection is opened once the command is built. Until a reader owns it, a
+            // failure closes it here.
+            conn.Open();
+            try
+            {
+                return cmd.ExecuteReader(CommandBehavior.CloseConnection);
+            }
+            catch
+            {
+                conn.Close();
+                throw;
+            }
         }
 
 

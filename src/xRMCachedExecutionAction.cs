@@ -210,9 +210,6 @@ namespace MicrosoftDynamicsConnector
         public static void CacheAction(ActionProperties sourceActionProperties)
         {
             var GUID = System.Guid.NewGuid();
-            // New rows start at status 0, the same value a failed replay sets. JobGuid is stored
-            // as both RunId and JobId.
-            DatabaseController.ExecuteSQLScript("INSERT INTO IXS_CachedAction (CachedActionGuid, RunId, ActionTypeId, JobId, UserId, ProjectTypeId, StatusId) VALUES('" + GUID.ToString() + "', '" + sourceActionProperties.JobGuid.ToString() + "', '" + sourceActionProperties.Action.ActionModel.Type.RoutingTypeId.ToString() + "', '" + sourceActionProperties.JobGuid.ToString() + "', '" + sourceActionProperties.UserGuid.ToString() + "', '" + sourceActionProperties.Wizard.ProjectGuid.ToString() + "', 0)");
             foreach (ActionInput input in sourceActionProperties.ActionInputs)
             {
                 // The excluded id equals m_ActionElementExecutionMode. Leaving it out keeps the
@@ -224,6 +221,10 @@ namespace MicrosoftDynamicsConnector
                     InsertCachedActionAttribute(GUID, input.ElementTypeId, input.OutputValue ?? "");
                 }
             }
+            // The action row goes in after all its attributes, so a replay never sees it half
+            // written. New rows start at status 0, the same value a failed replay sets. JobGuid
+            // is stored as both RunId and JobId.
+            DatabaseController.ExecuteSQLScript("INSERT INTO IXS_CachedAction (CachedActionGuid, RunId, ActionTypeId, JobId, UserId, ProjectTypeId, StatusId) VALUES('" + GUID.ToString() + "', '" + sourceActionProperties.JobGuid.ToString() + "', '" + sourceActionProperties.Action.ActionModel.Type.RoutingTypeId.ToString() + "', '" + sourceActionProperties.JobGuid.ToString() + "', '" + sourceActionProperties.UserGuid.ToString() + "', '" + sourceActionProperties.Wizard.ProjectGuid.ToString() + "', 0)");
         }
 
         /// <summary>
