@@ -88,8 +88,7 @@ namespace MicrosoftDynamicsConnector
         /// </summary>
         public static DataSet ExecuteDataset(string ConnectionString, string Procedure, int timeout, params object[] ParameterValues)
         {
-            DataSet ds = null;
-            DataSet dsret = new DataSet();
+            DataSet ds = new DataSet();
             SqlCommand cmd = null;
             SqlDataAdapter adaptor = null;
             SqlParameter param = null;
@@ -105,9 +104,8 @@ namespace MicrosoftDynamicsConnector
                     cmd.Parameters.Add(param);
                 }
                 adaptor = new SqlDataAdapter(cmd);
-                adaptor.Fill(dsret);
+                adaptor.Fill(ds);
                 conn.Close();
-                ds = dsret;
             }
             return ds;
         }
@@ -123,8 +121,7 @@ namespace MicrosoftDynamicsConnector
         /// </summary>
         public static DataSet ExecuteDataset(string ConnectionString, string Procedure, int intStartRecord, int intMaxRecords, params object[] ParameterValues)
         {
-            DataSet ds = null;
-            DataSet dsret = new DataSet();
+            DataSet ds = new DataSet();
             SqlCommand cmd = null;
             SqlDataAdapter adaptor = null;
             SqlParameter param = null;
@@ -139,21 +136,18 @@ namespace MicrosoftDynamicsConnector
                     cmd.Parameters.Add(param);
                 }
                 adaptor = new SqlDataAdapter(cmd);
-                adaptor.Fill(dsret, intStartRecord, intMaxRecords, "Table");
+                adaptor.Fill(ds, intStartRecord, intMaxRecords, "Table");
                 conn.Close();
-                ds = dsret;
             }
             return ds;
         }
 
 
-        #region Echecutenonquery
+        #region ExecuteNonQuery
 
         public static void ExecuteNonQueryCommandText(string connectionString, string commandText)
         {
-            SqlConnection conn = null;
-
-            using (conn = new SqlConnection(connectionString))
+            using (SqlConnection conn = new SqlConnection(connectionString))
             {
                 conn.Open();
 
@@ -175,9 +169,8 @@ namespace MicrosoftDynamicsConnector
         {
             SqlCommand cmd = null;
             SqlParameter param = null;
-            SqlConnection conn = null;
 
-            using (conn = new SqlConnection(connectionString))
+            using (SqlConnection conn = new SqlConnection(connectionString))
             {
                 conn.Open();
                 cmd = new SqlCommand(procedure, conn);
@@ -193,7 +186,7 @@ namespace MicrosoftDynamicsConnector
             }
         }
 
-        #endregion Echecutenonquery
+        #endregion ExecuteNonQuery
 
         public static void LogEvent(string connectionString, string EventType, string UserId, string Description)
         {
