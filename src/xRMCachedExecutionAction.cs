@@ -48,7 +48,7 @@ namespace MicrosoftDynamicsConnector
 
         private Guid m_ActionElementCrmConnectionString = new Guid("51A685ED-551B-4820-9DCB-16919E752005");
         private Guid m_ActionElementImpersonateUsername = new Guid("2956dac1-1d48-4379-9cc3-4261cd449dc4");
-        private Guid m_ActionElementExecutionMode = new Guid("1dbc7788-2daa-4fda-8b86-f5d46451cb28");
+        private static readonly Guid m_ActionElementExecutionMode = new Guid("1dbc7788-2daa-4fda-8b86-f5d46451cb28");
 
         public xRMCachedExecutionAction() : base()
         {
@@ -89,7 +89,7 @@ namespace MicrosoftDynamicsConnector
 
                 // Each queued row gets its own attribute reader on a second connection, so the
                 // outer reader stays open while the inner one runs.
-                using (SqlDataReader rdr = (SqlDataReader)SqlHelper.ExecuteReader(connStr, "spGetCacheAction"))
+                using (SqlDataReader rdr = SqlHelper.ExecuteReader(connStr, "spGetCacheAction"))
                 {
                     while (rdr.Read())
                     {
@@ -101,7 +101,7 @@ namespace MicrosoftDynamicsConnector
                         var cachedActionProjectTypeId = (Guid)rdr["ProjectTypeId"];
                         RoutingOptionCollection cachedActionInputs = new RoutingOptionCollection();
                         int i = 0;
-                        using (SqlDataReader rdr2 = (SqlDataReader)SqlHelper.ExecuteReader(connStr, "spGetCacheActionAttributes", new SqlParameter("@CacheActionGuid", cachedActionDetailsGuid)))
+                        using (SqlDataReader rdr2 = SqlHelper.ExecuteReader(connStr, "spGetCacheActionAttributes", new SqlParameter("@CacheActionGuid", cachedActionDetailsGuid)))
                         {
                             while (rdr2.Read())
                             {
@@ -209,22 +209,22 @@ namespace MicrosoftDynamicsConnector
         /// <param name="sourceActionProperties">The action properties for the source action</param>
         public static void CacheAction(ActionProperties sourceActionProperties)
         {
-            var GUID = System.Guid.NewGuid();
+            var cachedActionGuid = Guid.NewGuid();
             foreach (ActionInput input in sourceActionProperties.ActionInputs)
             {
-                // The excluded id equals m_ActionElementExecutionMode. Leaving it out keeps the
-                // replayed action from queuing itself again.
-                if (input.ElementTypeId != new Guid("1dbc7788-2daa-4fda-8b86-f5d46451cb28")) // We have to exclude ExecuteMode as a property
+                // Leaving out the execution mode keeps the replayed action from queuing itself
+                // again.
+                if (input.ElementTypeId != m_ActionElementExecutionMode) // We have to exclude ExecuteMode as a property
                 {
                     // Null outputs are stored as empty strings, so a replay cannot tell null from
                     // empty.
-                    InsertCachedActionAttribute(GUID, input.ElementTypeId, input.OutputValue ?? "");
+                    InsertCachedActionAttribute(cachedActionGuid, input.ElementTypeId, input.OutputValue ?? "");
                 }
             }
             // The action row goes in after all its attributes, so a replay never sees it half
             // written. New rows start at status 0, the same value a failed replay sets. JobGuid
             // is stored as both RunId and JobId.
-            DatabaseController.ExecuteSQLScript("INSERT INTO IXS_CachedAction (CachedActionGuid, RunId, ActionTypeId, JobId, UserId, ProjectTypeId, StatusId) VALUES('" + GUID.ToString() + "', '" + sourceActionProperties.JobGuid.ToString() + "', '" + sourceActionProperties.Action.ActionModel.Type.RoutingTypeId.ToString() + "', '" + sourceActionProperties.JobGuid.ToString() + "', '" + sourceActionProperties.UserGuid.ToString() + "', '" + sourceActionProperties.Wizard.ProjectGuid.ToString() + "', 0)");
+            DatabaseController.ExecuteSQLScript("INSERT INTO IXS_CachedAction (CachedActionGuid, RunId, ActionTypeId, JobId, UserId, ProjectTypeId, StatusId) VALUES('" + cachedActionGuid.ToString() + "', '" + sourceActionProperties.JobGuid.ToString() + "', '" + sourceActionProperties.Action.ActionModel.Type.RoutingTypeId.ToString() + "', '" + sourceActionProperties.JobGuid.ToString() + "', '" + sourceActionProperties.UserGuid.ToString() + "', '" + sourceActionProperties.Wizard.ProjectGuid.ToString() + "', 0)");
         }
 
         /// <summary>
