@@ -206,18 +206,18 @@ namespace MicrosoftDynamicsConnector
                                     var option = (EnumAttributeMetadata)res.Value;
                                     foreach (var meta in option.OptionSet.Options)
                                     {
-                                        DataRow item1 = data.NewRow();
+                                        DataRow optionRow = data.NewRow();
                                         data.BeginLoadData();
                                         // The key is the first localized label. It assumes every
                                         // option has at least one label and a value; otherwise an
                                         // exception is raised and handled by the outer catch.
-                                        item1["Key"] = meta.Label.LocalizedLabels[0].Label.Trim();
-                                        item1["Value"] = meta.Value.Value;
+                                        optionRow["Key"] = meta.Label.LocalizedLabels[0].Label.Trim();
+                                        optionRow["Value"] = meta.Value.Value;
                                         if (meta.Description != null && meta.Description.LocalizedLabels != null && meta.Description.LocalizedLabels.Count > 0)
                                         {
-                                            item1["Description"] = meta.Description.LocalizedLabels[0].Label.Trim();
+                                            optionRow["Description"] = meta.Description.LocalizedLabels[0].Label.Trim();
                                         }
-                                        data.Rows.Add(item1);
+                                        data.Rows.Add(optionRow);
                                         data.EndLoadData();
                                     }
                                 }
@@ -235,15 +235,15 @@ namespace MicrosoftDynamicsConnector
 
                             foreach (var meta in optionset.Options)
                             {
-                                DataRow item1 = data.NewRow();
+                                DataRow optionRow = data.NewRow();
                                 data.BeginLoadData();
-                                item1["Key"] = meta.Label.LocalizedLabels[0].Label.Trim();
-                                item1["Value"] = meta.Value.Value;
+                                optionRow["Key"] = meta.Label.LocalizedLabels[0].Label.Trim();
+                                optionRow["Value"] = meta.Value.Value;
                                 if (meta.Description != null && meta.Description.LocalizedLabels != null && meta.Description.LocalizedLabels.Count > 0)
                                 {
-                                    item1["Description"] = meta.Description.LocalizedLabels[0].Label.Trim();
+                                    optionRow["Description"] = meta.Description.LocalizedLabels[0].Label.Trim();
                                 }
-                                data.Rows.Add(item1);
+                                data.Rows.Add(optionRow);
                                 data.EndLoadData();
                             }
                         }
@@ -267,10 +267,10 @@ namespace MicrosoftDynamicsConnector
                                     // When an impersonated caller is set on the proxy, that caller
                                     // counts as the current user. Otherwise the current user is
                                     // whoever the WhoAmI request reports for the connection.
-                                    var servicePorxy = (Microsoft.Xrm.Sdk.Client.OrganizationServiceProxy)serviceProxy.InnerService;
-                                    if (servicePorxy.CallerId != Guid.Empty)
+                                    var organizationServiceProxy = (Microsoft.Xrm.Sdk.Client.OrganizationServiceProxy)serviceProxy.InnerService;
+                                    if (organizationServiceProxy.CallerId != Guid.Empty)
                                     {
-                                        cond.Values[0] = servicePorxy.CallerId.ToString();
+                                        cond.Values[0] = organizationServiceProxy.CallerId.ToString();
                                     }
                                     else
                                     {
@@ -445,11 +445,11 @@ namespace MicrosoftDynamicsConnector
             {
                 // The entity list is cached per connection string with a 30 second sliding expiry,
                 // so frequent lookups while typing reuse one metadata call.
-                string cahceName = "crm-objectlist-" + connectionString;
-                if (_cache.Contains(cahceName))
+                string cacheName = "crm-objectlist-" + connectionString;
+                if (_cache.Contains(cacheName))
                 {
                     // A copy, so that sorting it here leaves the shared cached list alone.
-                    result = new List<string>((List<string>)_cache[cahceName]);
+                    result = new List<string>((List<string>)_cache[cacheName]);
                 }
                 else
                 {
@@ -476,7 +476,7 @@ namespace MicrosoftDynamicsConnector
 
                         var policy = new CacheItemPolicy();
                         policy.SlidingExpiration = TimeSpan.FromSeconds(30);
-                        _cache.Add(cahceName, new List<string>(result), policy);
+                        _cache.Add(cacheName, new List<string>(result), policy);
                     }
                 }
 
@@ -504,12 +504,12 @@ namespace MicrosoftDynamicsConnector
         {
             using (var serviceProxy = CrmConnectionHelper.GetOrgService(connectionString, userName, password))
             {
-                RetrieveVersionResponse retrieveAttributeResponse =
+                RetrieveVersionResponse retrieveVersionResponse =
                     (RetrieveVersionResponse)serviceProxy.Execute(new RetrieveVersionRequest());
 
                 // The connection counts as working only when the CRM reports a non-empty version
                 // string. Connection failures surface as exceptions from GetOrgService or Execute.
-                return String.IsNullOrEmpty(retrieveAttributeResponse.Version) == false;
+                return String.IsNullOrEmpty(retrieveVersionResponse.Version) == false;
             }
         }
 
