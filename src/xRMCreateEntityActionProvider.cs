@@ -338,7 +338,7 @@ namespace MicrosoftDynamicsConnector
                 var entityAttributes = EvaluateParameters(entityProperties, properties.Wizard);
                 var attachmentAttributes = EvaluateParameters(attachmentProperties, properties.Wizard);
 
-                var IdOutput = new ActionOutput()
+                var idOutput = new ActionOutput()
                 {
                     ID = m_ActionOutputEntityId,
                     Name = RESPONSE_OUTPUT_ENTITY_ID
@@ -346,8 +346,8 @@ namespace MicrosoftDynamicsConnector
 
                 Guid createdGuid = CreateCrmEntity(properties.BusinessUnitGuid, crmConnString, entityName, entityAttributes, attachDocuments, attachmentRelationshipName, properties, debugMode, impersonateUsername, attachmentAttributes, suppressDuplicateDetectionOverride, updateDuplicateOverride, out isDuplicate);
 
-                IdOutput.Value = createdGuid.ToString();
-                outputValues.Add(IdOutput);
+                idOutput.Value = createdGuid.ToString();
+                outputValues.Add(idOutput);
                 outputValues.Add(new ActionOutput() {
                     ID = m_ActionOutputIsDuplicate,
                     Name = RESPONSE_OUTPUT_IS_DUPLICATE,
@@ -509,7 +509,7 @@ namespace MicrosoftDynamicsConnector
                 var entityAttributes = EvaluateParameters(entityProperties, properties.Wizard);
                 var attachmentAttributes = EvaluateParameters(attachmentProperties, properties.Wizard);
 
-                var IdOutput = new ActionOutput()
+                var idOutput = new ActionOutput()
                 {
                     ID = m_ActionOutputEntityId,
                     Name = RESPONSE_OUTPUT_ENTITY_ID
@@ -517,8 +517,8 @@ namespace MicrosoftDynamicsConnector
 
                 Guid createdGuid = CreateCrmEntity(properties.BusinessUnitGuid, crmConnString, entityName, entityAttributes, attachDocuments, attachmentRelationshipName, properties, debugMode, impersonateUsername, attachmentAttributes, suppressDuplicateDetectionOverride, updateDuplicateOverride, out isDuplicate);
 
-                IdOutput.Value = createdGuid.ToString();
-                outputValues.Add(IdOutput);
+                idOutput.Value = createdGuid.ToString();
+                outputValues.Add(idOutput);
                 outputValues.Add(new ActionOutput()
                 {
                     ID = m_ActionOutputIsDuplicate,
@@ -601,7 +601,7 @@ namespace MicrosoftDynamicsConnector
                         duplicateFault = ex;
 
                         // if nothing is to be done with the duplicate (eg update) then rethrow the exception
-                        if (!(updateDuplicate)) {
+                        if (!updateDuplicate) {
                             throw;
                         }
                     }
@@ -628,7 +628,7 @@ namespace MicrosoftDynamicsConnector
                     };
                     if (debugMode)
                     {
-                        AddInfoMessage($"Requesting duplicates", properties);
+                        AddInfoMessage("Requesting duplicates", properties);
                     }
 
                     var duplicateResponse = (RetrieveDuplicatesResponse)serviceProxy.Execute(duplicateRequest);
@@ -658,7 +658,6 @@ namespace MicrosoftDynamicsConnector
 
                 if (attachDocuments)
                 {
-                    Dictionary<string, string> thisAttachmentAttributes = attachmentProperties;
                     // A named relationship links each note to the new record through Associate.
                     var relatedEntities = new EntityReferenceCollection { new EntityReference(entityName.ToLower(), newEntityGuid) };
                     // Find attached documents in the document set
@@ -677,9 +676,9 @@ namespace MicrosoftDynamicsConnector
                                 // The note body must be base64 text, so the whole stream is
                                 // buffered in memory first.
                                 if (string.IsNullOrEmpty(attachmentRelationshipName))
-                                    AttachDocument(document.DisplayName, document.DisplayName + document.Extension, thisAttachmentAttributes, Convert.ToBase64String(memoryStream.ToArray()), entityName, newEntityGuid, serviceProxy, properties, debugMode);
+                                    AttachDocument(document.DisplayName, document.DisplayName + document.Extension, attachmentProperties, Convert.ToBase64String(memoryStream.ToArray()), entityName, newEntityGuid, serviceProxy, properties, debugMode);
                                 else
-                                    AttachDocument(document.DisplayName, document.DisplayName + document.Extension, thisAttachmentAttributes, Convert.ToBase64String(memoryStream.ToArray()), attachmentRelationshipName, ref relatedEntities, serviceProxy, properties, debugMode);
+                                    AttachDocument(document.DisplayName, document.DisplayName + document.Extension, attachmentProperties, Convert.ToBase64String(memoryStream.ToArray()), attachmentRelationshipName, ref relatedEntities, serviceProxy, properties, debugMode);
                             }
                         }
                     }
@@ -698,9 +697,9 @@ namespace MicrosoftDynamicsConnector
                             {
                                 fileStream.CopyTo(memoryStream);
                                 if (string.IsNullOrEmpty(attachmentRelationshipName))
-                                    AttachDocument(file.DisplayName, file.DisplayName + file.Extension, thisAttachmentAttributes, Convert.ToBase64String(memoryStream.ToArray()), entityName, newEntityGuid, serviceProxy, properties, debugMode);
+                                    AttachDocument(file.DisplayName, file.DisplayName + file.Extension, attachmentProperties, Convert.ToBase64String(memoryStream.ToArray()), entityName, newEntityGuid, serviceProxy, properties, debugMode);
                                 else
-                                    AttachDocument(file.DisplayName, file.DisplayName + file.Extension, thisAttachmentAttributes, Convert.ToBase64String(memoryStream.ToArray()), attachmentRelationshipName, ref relatedEntities, serviceProxy, properties, debugMode);
+                                    AttachDocument(file.DisplayName, file.DisplayName + file.Extension, attachmentProperties, Convert.ToBase64String(memoryStream.ToArray()), attachmentRelationshipName, ref relatedEntities, serviceProxy, properties, debugMode);
                             }
                         }
                     }
@@ -850,8 +849,7 @@ namespace MicrosoftDynamicsConnector
                             case AttributeTypeCode.Status:
                                 // Option set values must be the integer option value, not its
                                 // label.
-                                OptionSetValue value = new OptionSetValue(int.Parse(attributeValue));
-                                entity[attributeName] = value;
+                                entity[attributeName] = new OptionSetValue(int.Parse(attributeValue));
                                 break;
                             default:
                                 entity[attributeName] = attributeValue;
@@ -873,7 +871,7 @@ namespace MicrosoftDynamicsConnector
         /// </summary>
         private static Guid GetGuidofCurrency(OrganizationService serviceProxy, string currencyCode)
         {
-            Guid _currencyId = new Guid();
+            Guid currencyId = new Guid();
             FilterExpression filtExp = new FilterExpression();
             if (!string.IsNullOrEmpty(currencyCode))
             {
@@ -890,10 +888,10 @@ namespace MicrosoftDynamicsConnector
             var currencyCollection = serviceProxy.RetrieveMultiple(queryCurrency);
             if (currencyCollection.Entities.Count > 0)
             {
-                _currencyId = currencyCollection.Entities[0].Id;
+                currencyId = currencyCollection.Entities[0].Id;
             }
 
-            return _currencyId;
+            return currencyId;
         }
 
         /// <summary>
