@@ -106,7 +106,7 @@ namespace MicrosoftDynamicsConnector
         }
 
         /// <summary>
-        /// The result starts as Failure. Every exception, including a bad boolean in the settings
+        /// The result starts as Failed. Every exception, including a bad boolean in the settings
         /// or in Attach Documents, is caught and reported as a message.
         /// </summary>
         public override ActionResult Run(ActionProperties properties)
@@ -133,69 +133,66 @@ namespace MicrosoftDynamicsConnector
                 string docRef = "";
                 string annotationAttributes = string.Empty;
                 string impersonateUsername = string.Empty;
-                foreach (ActionInput var in properties.ActionInputs)
+                foreach (ActionInput input in properties.ActionInputs)
                 {
                     // Entity ID
-                    if (var.ElementTypeId == m_ActionElementEntityId)
+                    if (input.ElementTypeId == m_ActionElementEntityId)
                     {
                         // Entity ID sits outside the else-if chain. The element ids are distinct,
                         // so at most one branch matches for each input.
-                        entityId = var.OutputValue;
+                        entityId = input.OutputValue;
                     }
 
                     // Entity name
-                    if (var.ElementTypeId == m_ActionElementEntityName)
+                    if (input.ElementTypeId == m_ActionElementEntityName)
                     {
-                        entityName = var.OutputValue;
+                        entityName = input.OutputValue;
                     }
-                    else if (var.ElementTypeId == m_ActionElementEntityProperties)
+                    else if (input.ElementTypeId == m_ActionElementEntityProperties)
                     {
-                        entityAttributes = var.OutputValue;
+                        entityAttributes = input.OutputValue;
                     }
-                    else if (var.ElementTypeId == m_ActionElementAttachDocuments)
+                    else if (input.ElementTypeId == m_ActionElementAttachDocuments)
                     {
                         // Attach Documents must be the literal "true" or "false"
                         // (case-insensitive), or bool.Parse throws and the action fails.
-                        attachDocs = bool.Parse(var.OutputValue);
+                        attachDocs = bool.Parse(input.OutputValue);
                     }
-                    else if (var.ElementTypeId == m_ActionElementAttachmentRelationshipName)
+                    else if (input.ElementTypeId == m_ActionElementAttachmentRelationshipName)
                     {
-                        docRef = var.OutputValue;
+                        docRef = input.OutputValue;
                     }
-                    else if (var.ElementTypeId == m_ActionElementAnnotationProperties)
+                    else if (input.ElementTypeId == m_ActionElementAnnotationProperties)
                     {
-                        annotationAttributes = var.OutputValue;
+                        annotationAttributes = input.OutputValue;
                     }
-                    else if (var.ElementTypeId == m_ActionElementCrmConnectionString)
+                    else if (input.ElementTypeId == m_ActionElementCrmConnectionString)
                     {
                         // A connection string given on the action overrides the business-unit
                         // default read above. An empty value here clears that default and then
                         // fails the check below.
-                        crmConnString = var.OutputValue;
+                        crmConnString = input.OutputValue;
                     }
-                    else if (var.ElementTypeId == m_ActionElementImpersonateUsername)
+                    else if (input.ElementTypeId == m_ActionElementImpersonateUsername)
                     {
-                        impersonateUsername = var.OutputValue;
+                        impersonateUsername = input.OutputValue;
                     }
                 }
 
                 // Check the parameters
                 if (string.IsNullOrEmpty(crmConnString))
                 {
-                    string errMsg = "No Dynamics CRM connection string. Set a default in Manage before using the Dynamics action in Design.";
-                    throw new ApplicationException(errMsg);
+                    throw new ApplicationException("No Dynamics CRM connection string. Set a default in Manage before using the Dynamics action in Design.");
                 }
 
                 if (string.IsNullOrEmpty(entityName))
                 {
-                    string errMsg = "No Dynamics CRM entity name. Check action properties in Design.";
-                    throw new ApplicationException(errMsg);
+                    throw new ApplicationException("No Dynamics CRM entity name. Check action properties in Design.");
                 }
 
                 if (string.IsNullOrEmpty(entityId))
                 {
-                    string errMsg = "No Dynamics CRM entity ID. Check action properties in Design.";
-                    throw new ApplicationException(errMsg);
+                    throw new ApplicationException("No Dynamics CRM entity ID. Check action properties in Design.");
                 }
 
                 // With forced impersonation and no username supplied, the update runs as the user
@@ -266,12 +263,12 @@ namespace MicrosoftDynamicsConnector
                 // Only the columns being set are retrieved, so the update sends back just those
                 // fields plus the id. For example, keys {"name","telephone1"} retrieve and update
                 // only those two fields.
-                ColumnSet taskColumns = new ColumnSet(entityAttributes.Keys.ToArray());
+                ColumnSet entityColumns = new ColumnSet(entityAttributes.Keys.ToArray());
 
                 // new Guid throws on a malformed ID, unlike the set-state action, which falls back
                 // to Guid.Empty.
                 Entity entity = serviceProxy.Retrieve(entityName.ToLower(),
-                    new Guid(entityId), taskColumns);
+                    new Guid(entityId), entityColumns);
                 // With no properties to set, the update call is skipped, but documents may still
                 // be attached.
                 if (entityAttributes.Count > 0)
@@ -285,17 +282,17 @@ namespace MicrosoftDynamicsConnector
 
                 if (attachDocs)
                 {
-                    EntityReferenceCollection Entities = new EntityReferenceCollection();
+                    EntityReferenceCollection relatedEntities = new EntityReferenceCollection();
                     // A named relationship (docRef) links each note to the record through this
                     // collection.
-                    Entities.Add(new EntityReference(entityName.ToLower(), new Guid(entityId)));
+                    relatedEntities.Add(new EntityReference(entityName.ToLower(), new Guid(entityId)));
 
                     // Every generated document gets the first value (index 0) of each
                     // pipe-separated annotation property.
                     var singleDocAnnotation = GetAttachmentAttributes(annotationAttributes, 0);
 
                     //Attach all generated documents
-                    var generatedDocuments = properties.Documents.Where(x => ((WizardFragment)properties.Wizard).Documents.FirstOrDefault(z => z.DocumentTemplateModel.DocumentGuid.Equals(x.ProjectDocumentGuid)) != null);
+                    var generatedDocuments = properties.Documents.Where(x => properties.Wizard.Documents.FirstOrDefault(z => z.DocumentTemplateModel.DocumentGuid.Equals(x.ProjectDocumentGuid)) != null);
                     foreach(var doc in generatedDocuments)
                     {
                         if (debugMode) xRMCreateEntityActionProvider.AddInfoMessage(String.Format("Attaching generated document '{0}'", doc.DisplayName), properties);
@@ -311,7 +308,7 @@ namespace MicrosoftDynamicsConnector
                                     entityName, new Guid(entityId), serviceProxy, properties, debugMode);
                             else
                                 xRMCreateEntityActionProvider.AttachDocument(doc.DisplayName, doc.DisplayName + doc.Extension, singleDocAnnotation,
-                                    Convert.ToBase64String(tempStream.ToArray()), docRef, ref Entities, serviceProxy, properties, debugMode);
+                                    Convert.ToBase64String(tempStream.ToArray()), docRef, ref relatedEntities, serviceProxy, properties, debugMode);
                         }
                     }
                     // Uploaded files are ordered by the position of their upload question in the
@@ -340,7 +337,7 @@ namespace MicrosoftDynamicsConnector
                             else
                                 xRMCreateEntityActionProvider.AttachDocument(doc.DisplayName, doc.DisplayName + doc.Extension,
                                     GetAttachmentAttributes(annotationAttributes, docIndex), Convert.ToBase64String(tempStream.ToArray()),
-                                    docRef, ref Entities, serviceProxy, properties, debugMode);
+                                    docRef, ref relatedEntities, serviceProxy, properties, debugMode);
                         }
                         // The index counts uploads only, independently of the generated documents.
                         docIndex++;
@@ -453,16 +450,16 @@ namespace MicrosoftDynamicsConnector
                             // The Money input is "amount [currency]", for example "125.50 eur":
                             // the amount is 125.50 and the currency is EUR. Only the first two
                             // space-separated tokens are read.
-                            string[] currencyandamount = inputValue.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
+                            string[] currencyAndAmount = inputValue.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
                             string currencyCode = "";
-                            if (currencyandamount.Length > 1)
+                            if (currencyAndAmount.Length > 1)
                             {
-                                currencyCode = currencyandamount[1].ToUpper().Trim();
+                                currencyCode = currencyAndAmount[1].ToUpper().Trim();
                             } 
                             // Setting a Money field also sets the record's currency. Without a
                             // code, the first currency the server returns is used.
                             entity["transactioncurrencyid"] = new EntityReference("transactioncurrency", GetGuidofCurrency(serviceProxy, currencyCode));
-                            decimal amount = decimal.Parse(currencyandamount[0]);
+                            decimal amount = decimal.Parse(currencyAndAmount[0]);
                             entity[attributeName] = new Money(amount);
                             break;
                         case AttributeTypeCode.Double:
@@ -509,8 +506,7 @@ namespace MicrosoftDynamicsConnector
                         case AttributeTypeCode.Status:
                             // Option-set, state and status values must be the integer option
                             // value, not the label.
-                            OptionSetValue statusesNumberCode = new OptionSetValue(int.Parse(inputValue));
-                            entity[attributeName] = statusesNumberCode;
+                            entity[attributeName] = new OptionSetValue(int.Parse(inputValue));
                             break;
                         default:
                             entity[attributeName] = inputValue;
