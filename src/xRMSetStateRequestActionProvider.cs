@@ -87,7 +87,7 @@ namespace MicrosoftDynamicsConnector
         }
 
         /// <summary>
-        /// The result starts as Failure, so any exception caught below leaves the action failed.
+        /// The result starts as Failed, so any exception caught below leaves the action failed.
         /// The exception message goes to the run messages and is not rethrown.
         /// </summary>
         public override ActionResult Run(ActionProperties properties)
@@ -117,28 +117,28 @@ namespace MicrosoftDynamicsConnector
                 string entityStatuscode = "";
 
                 //Get the attributes
-                foreach (ActionInput var in properties.ActionInputs)
+                foreach (ActionInput input in properties.ActionInputs)
                 {
                     //Entity ID
-                    if (var.ElementTypeId == m_ActionElementEntityId)
+                    if (input.ElementTypeId == m_ActionElementEntityId)
                     {
                         // Entity ID is tested in its own if, not in the else-if chain, because its
                         // element id can never equal the others. If the same input appears twice,
                         // the later value wins.
-                        entityId = var.OutputValue;
+                        entityId = input.OutputValue;
                     }
                     //Entity name
-                    if (var.ElementTypeId == m_ActionElementEntityName)
+                    if (input.ElementTypeId == m_ActionElementEntityName)
                     {
-                        entityName = var.OutputValue;
+                        entityName = input.OutputValue;
                     }
-                    else if (var.ElementTypeId == m_ActionElementEntityStateCode)
+                    else if (input.ElementTypeId == m_ActionElementEntityStateCode)
                     {
-                        entityStatecode = var.OutputValue;
+                        entityStatecode = input.OutputValue;
                     }
-                    else if (var.ElementTypeId == m_ActionElementEntityStatusCode)
+                    else if (input.ElementTypeId == m_ActionElementEntityStatusCode)
                     {
-                        entityStatuscode = var.OutputValue;
+                        entityStatuscode = input.OutputValue;
                     }
                 }
 
@@ -147,28 +147,23 @@ namespace MicrosoftDynamicsConnector
                 {
                     // Validation happens before any connection is opened, so a misconfigured
                     // action fails without contacting the server.
-                    string errMsg = "No Dynamics CRM connection string. Set a default in Manag before using the Dynamics action in Design.";
-                    throw new ApplicationException(errMsg);
+                    throw new ApplicationException("No Dynamics CRM connection string. Set a default in Manag before using the Dynamics action in Design.");
                 }
                 if (string.IsNullOrEmpty(entityName))
                 {
-                    string errMsg = "No Dynamics CRM entity name. Check action properties in Design.";
-                    throw new ApplicationException(errMsg);
+                    throw new ApplicationException("No Dynamics CRM entity name. Check action properties in Design.");
                 }
                 if (string.IsNullOrEmpty(entityStatecode))
                 {
-                    string errMsg = "No Dynamics CRM State Code property. Check action properties in Design.";
-                    throw new ApplicationException(errMsg);
+                    throw new ApplicationException("No Dynamics CRM State Code property. Check action properties in Design.");
                 }
                 if (string.IsNullOrEmpty(entityStatuscode))
                 {
-                    string errMsg = "No Dynamics CRM Status Code property. Check action properties in Design.";
-                    throw new ApplicationException(errMsg);
+                    throw new ApplicationException("No Dynamics CRM Status Code property. Check action properties in Design.");
                 }
                 if (string.IsNullOrEmpty(entityId))
                 {
-                    string errMsg = "No Dynamics CRM entity ID. Check action properties in Design.";
-                    throw new ApplicationException(errMsg);
+                    throw new ApplicationException("No Dynamics CRM entity ID. Check action properties in Design.");
                 }
 
                 //Action parameters OK, go
@@ -212,19 +207,19 @@ namespace MicrosoftDynamicsConnector
         {
             using (var serviceProxy = CrmConnectionHelper.GetOrgService(crmConnString, businessUnit))
             {
-                EntityReferenceCollection Entities = new EntityReferenceCollection();
-                Entities.Add(new EntityReference(parentEntityType.ToLower(), new Guid(parentEntityId)));
+                EntityReferenceCollection relatedEntities = new EntityReferenceCollection();
+                relatedEntities.Add(new EntityReference(parentEntityType.ToLower(), new Guid(parentEntityId)));
 
-                Relationship associateCollectionToTask = new Relationship(relationshipType);
+                Relationship relationship = new Relationship(relationshipType);
                 //http://community.dynamics.com/crm/f/117/t/34726.aspx
                 if (parentEntityType == childEntityType)
                 {
                     // When both sides are the same entity type, the relationship is
                     // self-referencing and the role must say which side is the referenced one.
                     // Without it, the association is ambiguous and is rejected.
-                    associateCollectionToTask.PrimaryEntityRole = EntityRole.Referenced;
+                    relationship.PrimaryEntityRole = EntityRole.Referenced;
                 }
-                serviceProxy.Associate(childEntityType, new Guid(childEntityId), associateCollectionToTask, Entities);
+                serviceProxy.Associate(childEntityType, new Guid(childEntityId), relationship, relatedEntities);
             }
         }
 
@@ -260,7 +255,7 @@ namespace MicrosoftDynamicsConnector
                 // example state 1 with a matching inactive status. The server rejects mismatches,
                 // and that error surfaces through Run's catch.
                 OptionSetValue status = new OptionSetValue(int.Parse(entityStatuscode));
-                SetStateResponse resp = (SetStateResponse)serviceProxy.Execute(new SetStateRequest
+                serviceProxy.Execute(new SetStateRequest
                 {
                     EntityMoniker = er,
                     State = state,
