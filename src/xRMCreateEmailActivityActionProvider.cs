@@ -82,7 +82,7 @@ namespace MicrosoftDynamicsConnector
         {
             // The result starts as Failed, so any path that does not reach the success assignment
             // reports failure.
-            Intelledox.QAWizard.ActionResult res = new global::Intelledox.QAWizard.ActionResult
+            Intelledox.QAWizard.ActionResult res = new Intelledox.QAWizard.ActionResult
             {
                 Result = ActionResultType.Failed
             };
@@ -91,12 +91,12 @@ namespace MicrosoftDynamicsConnector
             {
                 // Connector settings are read per business unit. Indexing throws if a setting
                 // element is absent, and the catch reports that as a failure.
-                var metadata = Intelledox.Controller.ConnectorSettingsElementTypeController.GetConnectorSettingsElementTypes(properties.BusinessUnitGuid, m_SettingsType);
-                string connectionString = metadata[m_SettingsElementConnectionString].ElementValue;
+                var settings = Intelledox.Controller.ConnectorSettingsElementTypeController.GetConnectorSettingsElementTypes(properties.BusinessUnitGuid, m_SettingsType);
+                string connectionString = settings[m_SettingsElementConnectionString].ElementValue;
                 // Boolean.Parse throws on anything but "true" or "false", ignoring case. A missing
                 // or malformed debug setting therefore fails the whole action through the catch
                 // below.
-                bool debugMode = Boolean.Parse(metadata[m_SettingsElementDebugMode].ElementValue);
+                bool debugMode = Boolean.Parse(settings[m_SettingsElementDebugMode].ElementValue);
             
 
                 if (debugMode)
@@ -319,8 +319,8 @@ namespace MicrosoftDynamicsConnector
                     EntityReference regardingObjectId = new EntityReference(xRMEntityName.ToLower(), entityBeingUpdatedId);
                     // Int32.Parse throws FormatException for non-numeric codes such as "Open". The
                     // catch reports this as a failed action.
-                    OptionSetValue stateCode = new OptionSetValue(Int32.Parse(entityStateCode.ToString()));
-                    OptionSetValue statusCode = new OptionSetValue(Int32.Parse(entityStatusCode.ToString()));
+                    OptionSetValue stateCode = new OptionSetValue(Int32.Parse(entityStateCode));
+                    OptionSetValue statusCode = new OptionSetValue(Int32.Parse(entityStatusCode));
 
                     Entity emailActivity = new Entity("email");
                     // The activity id is chosen on the client and set on the entity. The id
