@@ -9,7 +9,7 @@ using Xunit;
 
 namespace MicrosoftDynamicsConnector.Tests
 {
-    // J7, J10-J13: each workflow action run as the host runs it, checked against the CRM stand-in's records.
+    // Each workflow action run as the host runs it, checked against the CRM stand-in's records.
     [Collection("host")]
     public class ActionTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace MicrosoftDynamicsConnector.Tests
 {
-    // J8 and J9: creates queued in the platform database and replayed by the scheduled action.
+    // Creates queued in the platform database and replayed by the scheduled action.
     [Collection("host")]
     public class CachedExecutionTests
     {

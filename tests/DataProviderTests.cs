@@ -12,7 +12,7 @@ using Xunit;
 
 namespace MicrosoftDynamicsConnector.Tests
 {
-    // The data provider (J1-J6) and the connection helper (J14) against the CRM stand-in, as the host calls them.
+    // The data provider and the connection helper against the CRM stand-in, as the host calls them.
     [Collection("host")]
     public class DataProviderTests
     {
